@@ -46,6 +46,31 @@ namespace NinjaTrader.NinjaScript.Strategies
 	}
 	#endregion
 
+	#region ASU-03: StandardValuesCollection
+
+	/// <summary>
+	/// Offers the button panel's vertical positions as a fixed drop-down: the three names that
+	/// CreateOrderButtons maps to an alignment.
+	/// </summary>
+	public class ButtonPanelPositionConverter : System.ComponentModel.TypeConverter
+	{
+		public override bool GetStandardValuesSupported(ITypeDescriptorContext context)
+		{
+			return true;
+		}
+
+		public override bool GetStandardValuesExclusive(ITypeDescriptorContext context)
+		{
+			return true;
+		}
+
+		public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
+		{
+			return new StandardValuesCollection(new[] { "Top", "Middle", "Bottom" });
+		}
+	}
+	#endregion
+
 	#region ASU-04: Extension Method (Color to SharpDX.Color4)
 
 	public static class Extensions
