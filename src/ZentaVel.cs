@@ -333,11 +333,7 @@ namespace NinjaTrader.NinjaScript.Strategies
         [Display(Name = "Trade Label Background Opacity", Order = 15, GroupName = "Trade Visuals")]
         public double TradeLabelBackgroundOpacity { get; set; }
 
-        /// <summary>
-        /// The description mentions 0, but Range forbids it in the property grid. LoadTradeHistory
-        /// still treats values of 0 or less as no limit.
-        /// </summary>
-        [Range(1, int.MaxValue)]
+        [Range(0, int.MaxValue)]
         [NinjaScriptProperty]
         [Display(Name = "Max Trades to Load", Description = "Maximum number of trades to load from file (0 for all)", Order = 5, GroupName = "Parameters")]
         public int MaxTradesToLoad { get; set; }
@@ -691,9 +687,9 @@ namespace NinjaTrader.NinjaScript.Strategies
             string orderId = execution.OrderId;
             if (activeEntries.TryGetValue(orderId, out var existing))
             {
-                // This is a simple average of fill prices, not weighted by quantity. Example:
-                // fills at 100 (qty 1) then 102 (qty 3) give 101, not 101.5.
-                existing.EntryPrice = (existing.EntryPrice * existing.EntryCount + execution.Price) / (existing.EntryCount + 1);
+                // The average of fill prices weighted by quantity. Example: fills at 100 (qty 1)
+                // then 102 (qty 3) give 101.5.
+                existing.EntryPrice = (existing.EntryPrice * existing.TotalEntryQuantity + execution.Price * execution.Quantity) / (existing.TotalEntryQuantity + execution.Quantity);
                 existing.EntryCount++;
                 existing.TotalEntryQuantity += execution.Quantity;
                 existing.RemainingQuantity += execution.Quantity;
@@ -761,8 +757,8 @@ namespace NinjaTrader.NinjaScript.Strategies
 
         /// <summary>
         /// Merges the file's existing trades with this session's trades and rewrites the whole
-        /// file. A trade whose OrderId is already in the file is skipped, so an older stored copy
-        /// of the same lot wins over the newer in-memory one.
+        /// file. A trade whose OrderId is already in the file replaces the stored copy in place, so
+        /// a lot saved while open and closed in a later session is stored closed.
         /// </summary>
         private void SaveExecutionsOnTermination()
         {
@@ -790,14 +786,20 @@ namespace NinjaTrader.NinjaScript.Strategies
                         // Stamps the current account so LoadTradeHistory's account filter picks
                         // these trades up again.
                         trade.AccountName = tradingAccount?.Name ?? "Unknown";
-                        if (!allTrades.Any(t => t.OrderId == trade.OrderId))
+                        int stored = allTrades.FindIndex(t => t.OrderId == trade.OrderId);
+                        if (stored >= 0)
+                            allTrades[stored] = trade;
+                        else
                             allTrades.Add(trade);
                     }
 
                     foreach (var trade in activeEntries.Values.Where(e => !e.IsClosed))
                     {
                         trade.AccountName = tradingAccount?.Name ?? "Unknown";
-                        if (!allTrades.Any(t => t.OrderId == trade.OrderId))
+                        int stored = allTrades.FindIndex(t => t.OrderId == trade.OrderId);
+                        if (stored >= 0)
+                            allTrades[stored] = trade;
+                        else
                             allTrades.Add(trade);
                     }
 
@@ -841,14 +843,13 @@ namespace NinjaTrader.NinjaScript.Strategies
 
                         int loadedCount = 0;
                         string currentAccountName = tradingAccount?.Name ?? "Unknown";
-                        // Take limits records read from the file before the account filter runs.
-                        // With 500 stored trades from another account first, none for this account
-                        // would load. MaxTradesToLoad's Range attribute starts at 1, so the 0
-                        // branch only matters if the value is set outside the property grid.
-                        foreach (var trade in trades.Take(MaxTradesToLoad > 0 ? MaxTradesToLoad : int.MaxValue))
+                        foreach (var trade in trades)
                         {
                             if (trade.AccountName == currentAccountName)
                             {
+                                // The limit counts this account's trades only, and 0 loads all.
+                                if (MaxTradesToLoad > 0 && loadedCount >= MaxTradesToLoad)
+                                    break;
                                 if (trade.IsClosed)
                                 {
                                     savedCompletedTrades.Add(trade);
