@@ -38,6 +38,11 @@ namespace NinjaTrader.Cbi
         public void Submit(IEnumerable<Order> orders)
         {
         }
+
+        public void RaiseExecutionUpdate(Execution execution)
+        {
+            ExecutionUpdate?.Invoke(this, new ExecutionEventArgs { Execution = execution });
+        }
     }
 
     public class Connection

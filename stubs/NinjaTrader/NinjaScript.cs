@@ -42,6 +42,12 @@ namespace NinjaTrader.NinjaScript.Strategies
         public SharpDX.Direct2D1.RenderTarget RenderTarget { get; set; }
         public Dispatcher Dispatcher { get; } = Dispatcher.CurrentDispatcher;
 
+        public void SetState(State state)
+        {
+            State = state;
+            OnStateChange();
+        }
+
         protected virtual void OnStateChange()
         {
         }
