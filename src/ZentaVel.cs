@@ -605,8 +605,8 @@ namespace NinjaTrader.NinjaScript.Strategies
         }
 
         /// <summary>
-        /// A disconnect of the monitored account clears all in-memory trades, and the next save
-        /// then only merges what the file already holds. A reconnect reloads from the file.
+        /// A disconnect of the monitored account saves, then clears all in-memory trades. A
+        /// reconnect reloads from the file.
         /// </summary>
         private void OnConnectionStatusUpdate(object sender, ConnectionStatusEventArgs e)
         {
@@ -618,6 +618,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 
                     if (!isConnected)
                     {
+                        SaveExecutionsOnTermination();
                         activeEntries.Clear();
                         savedCompletedTrades.Clear();
                     }
@@ -824,8 +825,8 @@ namespace NinjaTrader.NinjaScript.Strategies
 
         /// <summary>
         /// Replaces both in-memory collections with the file's contents for the current account. If
-        /// the file is missing, the current collections stay unchanged. Any read or parse error is
-        /// swallowed, and the chart then shows whatever was already in memory.
+        /// the file is missing, the current collections stay unchanged. A read or parse error is
+        /// printed, and the chart then shows whatever was already in memory.
         /// </summary>
         private void LoadTradeHistory()
         {
@@ -843,13 +844,15 @@ namespace NinjaTrader.NinjaScript.Strategies
 
                         int loadedCount = 0;
                         string currentAccountName = tradingAccount?.Name ?? "Unknown";
+                        // The limit keeps this account's newest trades, the last ones in the file,
+                        // and 0 loads all.
+                        int skipCount = MaxTradesToLoad > 0 ? trades.Count(t => t.AccountName == currentAccountName) - MaxTradesToLoad : 0;
                         foreach (var trade in trades)
                         {
                             if (trade.AccountName == currentAccountName)
                             {
-                                // The limit counts this account's trades only, and 0 loads all.
-                                if (MaxTradesToLoad > 0 && loadedCount >= MaxTradesToLoad)
-                                    break;
+                                if (skipCount-- > 0)
+                                    continue;
                                 if (trade.IsClosed)
                                 {
                                     savedCompletedTrades.Add(trade);
@@ -868,6 +871,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             }
             catch (Exception ex)
             {
+                Print($"Error loading executions: {ex.Message}");
             }
         }
 
@@ -1001,14 +1005,13 @@ namespace NinjaTrader.NinjaScript.Strategies
                         geometry.Dispose();
                     }
 
+                    using (var textFormat = new SharpDX.DirectWrite.TextFormat(Globals.DirectWriteFactory, "Arial", fontSize))
                     using (var textBrush = ConvertToDxBrush(FontColor, RenderTarget))
                     {
-                        // The TextFormat passed in here is never disposed, so one DirectWrite
-                        // format is created for each preview frame.
                         var textLayout = new SharpDX.DirectWrite.TextLayout(
                             Globals.DirectWriteFactory,
                             priceText,
-                            new SharpDX.DirectWrite.TextFormat(Globals.DirectWriteFactory, "Arial", fontSize),
+                            textFormat,
                             rectWidth,
                             rectHeight
                         );
@@ -1066,8 +1069,12 @@ namespace NinjaTrader.NinjaScript.Strategies
                     );
                 }
 
-                // Render trade lines, triangles, and labels
-                RenderTrades(chartControl, chartScale);
+                // Render trade lines, triangles, and labels. The lock keeps the account thread from
+                // changing the trades while they are drawn.
+                lock (tradeLock)
+                {
+                    RenderTrades(chartControl, chartScale);
+                }
             }
             catch (Exception ex)
             {
@@ -1376,8 +1383,8 @@ namespace NinjaTrader.NinjaScript.Strategies
         }
 
         /// <summary>
-        /// Cancels orders only on this chart's instrument, but flattens every non-flat position on
-        /// the account, including other instruments.
+        /// Cancels orders on this chart's instrument and on each instrument it flattens, and
+        /// flattens every non-flat position on the account, including other instruments.
         /// </summary>
         private void CloseAllPositionsAndOrders()
         {
@@ -1387,6 +1394,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             tradingAccount.CancelAllOrders(Instrument);
             foreach (var position in tradingAccount.Positions.Where(p => p.MarketPosition != MarketPosition.Flat))
             {
+                tradingAccount.CancelAllOrders(position.Instrument);
                 if (position.MarketPosition == MarketPosition.Long)
                 {
                     SubmitMarketOrder(OrderAction.Sell, position.Quantity, position.Instrument);
