@@ -7,7 +7,7 @@ using NinjaTrader.Core;
 
 namespace NinjaTrader.NinjaScript.Strategies
 {
-	#region ASU‑02: StandardValuesCollection
+	#region AtmStrategyConverter
 
 	/// <summary>
 	/// Offers the saved ATM strategy template names as a fixed drop-down; with both flags true the
@@ -46,7 +46,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 	}
 	#endregion
 
-	#region ASU-03: StandardValuesCollection
+	#region ButtonPanelPositionConverter
 
 	/// <summary>
 	/// Offers the button panel's vertical positions as a fixed drop-down: the three names that
@@ -71,7 +71,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 	}
 	#endregion
 
-	#region ASU-04: Extension Method (Color to SharpDX.Color4)
+	#region Extension Method (Color to SharpDX.Color4)
 
 	public static class Extensions
 	{
@@ -82,9 +82,9 @@ namespace NinjaTrader.NinjaScript.Strategies
 			// Opacity is passed through as the alpha unchanged, so callers must give it already in
 			// 0–1.
 			return new SharpDX.Color4(
-				 (float)(color.R / 255f),
-				 (float)(color.G / 255f),
-				 (float)(color.B / 255f), 
+				 color.R / 255f,
+				 color.G / 255f,
+				 color.B / 255f, 
 				 (float)opacity
 				 );
 		}
@@ -96,7 +96,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 
 #region Strategy Performance Metrics
 
-#region ASU‑13: PerformanceMetric
+#region PerformanceMetric
 
 namespace NinjaTrader.NinjaScript.PerformanceMetrics
 {
