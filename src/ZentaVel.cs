@@ -436,7 +436,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 {
                     // Saving needs Instrument, because ExecutionSavePath builds the file name from
                     // its FullName.
-                    SaveExecutionsOnTermination();
+                    SaveExecutions();
                 }
                 lock (tradeLock)
                 {
@@ -618,7 +618,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 
                     if (!isConnected)
                     {
-                        SaveExecutionsOnTermination();
+                        SaveExecutions();
                         activeEntries.Clear();
                         savedCompletedTrades.Clear();
                     }
@@ -761,7 +761,7 @@ namespace NinjaTrader.NinjaScript.Strategies
         /// file. A trade whose OrderId is already in the file replaces the stored copy in place, so
         /// a lot saved while open and closed in a later session is stored closed.
         /// </summary>
-        private void SaveExecutionsOnTermination()
+        private void SaveExecutions()
         {
             try
             {
@@ -1446,7 +1446,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 return;
 
             // The Guid suffix gives each market close a distinct order name.
-            string orderId = $"{action}MarketClose_{Guid.NewGuid().ToString("N")}";
+            string orderName = $"{action}MarketClose_{Guid.NewGuid().ToString("N")}";
             var order = tradingAccount.CreateOrder(
                 instrument,
                 action,
@@ -1455,7 +1455,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 quantity,
                 0,
                 0,
-                orderId,
+                orderName,
                 null,
                 null);
             tradingAccount.Submit(new[] { order });
@@ -1525,8 +1525,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                 return;
             }
 
-            // Buys compare against the ask and sells against the bid, despite the variable name.
-            double currentAsk = pendingOrderAction == OrderAction.Buy ? GetCurrentAsk() : GetCurrentBid();
+            // Buys compare against the ask and sells against the bid.
+            double marketPrice = pendingOrderAction == OrderAction.Buy ? GetCurrentAsk() : GetCurrentBid();
             OrderType orderType;
             double atmStopPrice = 0.0;
             double atmLimitPrice = 0.0;
@@ -1535,7 +1535,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             {
                 // A buy above the market becomes a stop-market at the clicked price, and at or
                 // below it becomes a limit. Sells mirror this below and above the bid.
-                if (price > currentAsk)
+                if (price > marketPrice)
                 {
                     orderType = OrderType.StopMarket;
                     atmStopPrice = price;
@@ -1550,7 +1550,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             }
             else
             {
-                if (price < currentAsk)
+                if (price < marketPrice)
                 {
                     orderType = OrderType.StopMarket;
                     atmStopPrice = price;
