@@ -531,9 +531,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     string versionFileUrl = "https://updates.example/ZentaVel/version.txt";
                     remoteVersion = (await client.GetStringAsync(versionFileUrl)).Trim();
 
-                    bool isUpdateAvailable = IsUpdateAvailable(version, remoteVersion);
-
-                    if (isUpdateAvailable && !updateMessageShown)
+                    if (IsUpdateAvailable(version, remoteVersion) && !updateMessageShown)
                     {
                         updateMessage = $"ZentaVel: Update Available: Version {remoteVersion} (Current: {version})";
                         updateMessageShown = true;
@@ -644,7 +642,6 @@ namespace NinjaTrader.NinjaScript.Strategies
             // Buy and BuyToCover count as entries, and every other action goes down the sell path.
             var action = execution.Order?.OrderAction ?? (execution.Quantity > 0 ? OrderAction.Buy : OrderAction.Sell);
             bool isEntry = action == OrderAction.Buy || action == OrderAction.BuyToCover;
-            int execQty = execution.Quantity;
 
             lock (tradeLock)
             {
@@ -656,7 +653,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     // activeEntries at the same time.
                     if (activeEntries.Any(e => !e.Value.IsLong))
                     {
-                        CloseOppositePosition(false, execution, execQty);
+                        CloseOppositePosition(false, execution, execution.Quantity);
                     }
                     else
                     {
@@ -670,7 +667,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     // a new short entry or an addition to one.
                     if (activeEntries.Any(e => e.Value.IsLong))
                     {
-                        CloseOppositePosition(true, execution, execQty);
+                        CloseOppositePosition(true, execution, execution.Quantity);
                     }
                     else
                     {
@@ -842,7 +839,6 @@ namespace NinjaTrader.NinjaScript.Strategies
                         savedCompletedTrades.Clear();
                         activeEntries.Clear();
 
-                        int loadedCount = 0;
                         string currentAccountName = tradingAccount?.Name ?? "Unknown";
                         // The limit keeps this account's newest trades, the last ones in the file,
                         // and 0 loads all.
@@ -863,7 +859,6 @@ namespace NinjaTrader.NinjaScript.Strategies
                                     // later fill of the same order continues that lot.
                                     activeEntries[trade.OrderId] = trade;
                                 }
-                                loadedCount++;
                             }
                         }
                     }
@@ -1035,7 +1030,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                         updateTextFormat = new SharpDX.DirectWrite.TextFormat(
                             Globals.DirectWriteFactory,
                             "Arial",
-                            (float)UpdateTextFontSize
+                            UpdateTextFontSize
                         );
                     }
 
@@ -1076,7 +1071,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     RenderTrades(chartControl, chartScale);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -1224,7 +1219,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
